@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace HIFT
+{
+    public partial class App : Application
+    {
+    }
+}
