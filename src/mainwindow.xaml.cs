@@ -90,6 +90,7 @@ namespace HIFT
         private bool isExpanded = false;
         private bool isDragging = false;
         private Point dragStartPoint;
+        private Point dragStartScreenPoint;
         private List<Process> runningApps = new List<Process>();
         private List<AppInfo> appInfos = new List<AppInfo>();
         private Dictionary<object, string> appPaths = new Dictionary<object, string>();
@@ -240,8 +241,8 @@ namespace HIFT
                     settings = new Settings();
                     
                     // 添加默认应用图标
-                    settings.Applications.Add(new AppInfo { Name = "Notepad", Path = "notepad.exe" });
-                    settings.Applications.Add(new AppInfo { Name = "Calculator", Path = "calc.exe" });
+                    settings.Applications.Add(new AppInfo { Name = "Notepad", Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "notepad.exe") });
+                    settings.Applications.Add(new AppInfo { Name = "Calculator", Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "calc.exe") });
                     Console.WriteLine("Added default applications");
                 }
             }
@@ -809,6 +810,7 @@ namespace HIFT
             {
                 isDragging = true;
                 dragStartPoint = e.GetPosition(this);
+                dragStartScreenPoint = PointToScreen(dragStartPoint);
                 Mouse.Capture(sender as UIElement);
                 Console.WriteLine("Mouse captured, dragStartPoint: " + dragStartPoint.ToString());
             }
@@ -838,9 +840,10 @@ namespace HIFT
             Console.WriteLine("CenterButton_MouseUp called");
             if (isDragging)
             {
-                Point currentPosition = e.GetPosition(this);
-                double deltaX = currentPosition.X - dragStartPoint.X;
-                double deltaY = currentPosition.Y - dragStartPoint.Y;
+                // 按屏幕坐标比较，窗口随鼠标移动后仍能识别拖动
+                Point currentPosition = PointToScreen(e.GetPosition(this));
+                double deltaX = currentPosition.X - dragStartScreenPoint.X;
+                double deltaY = currentPosition.Y - dragStartScreenPoint.Y;
                 Console.WriteLine("Drag delta: X=" + deltaX.ToString() + ", Y=" + deltaY.ToString());
                 
                 // 如果位移很小，认为是点击
@@ -998,6 +1001,8 @@ namespace HIFT
             // 播放展开动画
             var storyboard = (Storyboard)FindResource("ExpandStoryboard");
             Console.WriteLine("Storyboard found");
+            // 展开动画结束于设置中的透明度
+            ((DoubleAnimation)storyboard.Children[0]).To = settings.Opacity;
             storyboard.Begin();
             Console.WriteLine("Storyboard started");
             
@@ -1347,9 +1352,9 @@ namespace HIFT
                 Panel.SetZIndex(AppSwitchEffect, 9999);
                 Console.WriteLine("AppSwitchEffect z-index set to 9999");
                 
-                // 计算全屏容器的中心位置
-                double screenWidth = SystemParameters.PrimaryScreenWidth;
-                double screenHeight = SystemParameters.PrimaryScreenHeight;
+                // 计算窗口的中心位置
+                double screenWidth = ActualWidth;
+                double screenHeight = ActualHeight;
                 
                 // 获取动画容器的实际大小
                 double effectWidth = AppSwitchEffect.Width;
