@@ -75,6 +75,9 @@ namespace HIFT
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern bool DestroyIcon(IntPtr hIcon);
 
+        [DllImport("gdi32.dll")]
+        public static extern bool DeleteObject(IntPtr hObject);
+
         [DllImport("user32.dll")]
         public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
 
@@ -500,17 +503,18 @@ namespace HIFT
                 // 尝试使用Icon.ExtractAssociatedIcon方法
                 try
                 {
-                    var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
+                    using var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
                     if (icon != null)
                     {
                         Console.WriteLine("Icon extracted successfully using ExtractAssociatedIcon");
-                        var bitmap = icon.ToBitmap();
+                        using var bitmap = icon.ToBitmap();
                         var hBitmap = bitmap.GetHbitmap();
                         var imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                             hBitmap,
                             IntPtr.Zero,
                             System.Windows.Int32Rect.Empty,
                             BitmapSizeOptions.FromEmptyOptions());
+                        DeleteObject(hBitmap);
                         return imageSource;
                     }
                     else
@@ -530,14 +534,15 @@ namespace HIFT
                     if (hIcon != IntPtr.Zero)
                     {
                         Console.WriteLine("Icon extracted successfully using ExtractIcon");
-                        var icon = System.Drawing.Icon.FromHandle(hIcon);
-                        var bitmap = icon.ToBitmap();
+                        using var icon = System.Drawing.Icon.FromHandle(hIcon);
+                        using var bitmap = icon.ToBitmap();
                         var hBitmap = bitmap.GetHbitmap();
                         var imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                             hBitmap,
                             IntPtr.Zero,
                             System.Windows.Int32Rect.Empty,
                             BitmapSizeOptions.FromEmptyOptions());
+                        DeleteObject(hBitmap);
                         DestroyIcon(hIcon);
                         return imageSource;
                     }
