@@ -665,11 +665,9 @@ namespace HIFT
         {
             try
             {
-                string appName = System.IO.Path.GetFileName(appPath);
-                Console.WriteLine($"=== Looking for running process: {appName} ===");
-                
                 // 提取文件名，用于匹配
                 string appExeName = System.IO.Path.GetFileName(appPath);
+                Console.WriteLine($"=== Looking for running process: {appExeName} ===");
                 
                 // 尝试通过路径匹配进程
                 string normalizedAppPath = System.IO.Path.GetFullPath(appPath).ToLower();
