@@ -1161,11 +1161,10 @@ namespace HIFT
                                 // 优先处理设置中的应用
                                 if (appIndex < appInfos.Count)
                                 {
-                                    int appInfoIndex = appIndex;
-                                    Console.WriteLine($"App info index: {appInfoIndex}");
-                                    if (appInfoIndex < appInfos.Count)
+                                    Console.WriteLine($"App info index: {appIndex}");
+                                    if (appIndex < appInfos.Count)
                                     {
-                                        var appInfo = appInfos[appInfoIndex];
+                                        var appInfo = appInfos[appIndex];
                                         try
                                         {
                                             Console.WriteLine($"Processing app: {appInfo.Name}, Path: {appInfo.Path}");
@@ -1221,7 +1220,7 @@ namespace HIFT
                                     }
                                     else
                                     {
-                                        Console.WriteLine($"App info index out of range: {appInfoIndex}, appInfos count: {appInfos.Count}");
+                                        Console.WriteLine($"App info index out of range: {appIndex}, appInfos count: {appInfos.Count}");
                                     }
                                 }
                                 else
