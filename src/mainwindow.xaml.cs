@@ -617,16 +617,16 @@ namespace HIFT
                             try
                             {
                                 IntPtr foregroundWindow = GetForegroundWindow();
-                                uint dwCurrentThread = 0;
-                                uint dwForegroundThread = (uint)GetWindowThreadProcessId(foregroundWindow, out dwCurrentThread);
-                                uint dwTargetThread = GetCurrentThreadId();
+                                uint dwForegroundProcessId = 0;
+                                uint dwForegroundThread = (uint)GetWindowThreadProcessId(foregroundWindow, out dwForegroundProcessId);
+                                uint dwCurrentThread = GetCurrentThreadId();
                                 
-                                if (AttachThreadInput(dwTargetThread, dwForegroundThread, true))
+                                if (AttachThreadInput(dwCurrentThread, dwForegroundThread, true))
                                 {
                                     Console.WriteLine("AttachThreadInput succeeded");
                                     result = SetForegroundWindow(hWnd);
                                     Console.WriteLine($"SetForegroundWindow after AttachThreadInput: {result}");
-                                    AttachThreadInput(dwTargetThread, dwForegroundThread, false);
+                                    AttachThreadInput(dwCurrentThread, dwForegroundThread, false);
                                 }
                                 else
                                 {
