@@ -59,7 +59,7 @@ namespace HIFT
         public static extern bool SetForegroundWindow(IntPtr hWnd);
 
         [DllImport("user32.dll")]
-        public static extern IntPtr GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
+        public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
 
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
@@ -618,7 +618,7 @@ namespace HIFT
                             {
                                 IntPtr foregroundWindow = GetForegroundWindow();
                                 uint dwForegroundProcessId = 0;
-                                uint dwForegroundThread = (uint)GetWindowThreadProcessId(foregroundWindow, out dwForegroundProcessId);
+                                uint dwForegroundThread = GetWindowThreadProcessId(foregroundWindow, out dwForegroundProcessId);
                                 uint dwCurrentThread = GetCurrentThreadId();
                                 
                                 if (AttachThreadInput(dwCurrentThread, dwForegroundThread, true))
