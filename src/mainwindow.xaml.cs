@@ -1271,15 +1271,15 @@ namespace HIFT
                 }
 
                 // 像素风格的缩放动画
-                var scaleUpAnimation = new DoubleAnimation();
-                scaleUpAnimation.From = 1.0;
-                scaleUpAnimation.To = 1.3;
-                scaleUpAnimation.Duration = TimeSpan.FromSeconds(0.3);
+                var scaleXAnimation = new DoubleAnimation();
+                scaleXAnimation.From = 1.0;
+                scaleXAnimation.To = 1.3;
+                scaleXAnimation.Duration = TimeSpan.FromSeconds(0.3);
 
-                var scaleDownAnimation = new DoubleAnimation();
-                scaleDownAnimation.From = 1.0;
-                scaleDownAnimation.To = 1.3;
-                scaleDownAnimation.Duration = TimeSpan.FromSeconds(0.3);
+                var scaleYAnimation = new DoubleAnimation();
+                scaleYAnimation.From = 1.0;
+                scaleYAnimation.To = 1.3;
+                scaleYAnimation.Duration = TimeSpan.FromSeconds(0.3);
 
                 // 像素风格的透明度动画
                 var opacityAnimation = new DoubleAnimation();
@@ -1291,8 +1291,8 @@ namespace HIFT
                 var scaleTransform = ((TransformGroup)appIcon.RenderTransform).Children[1] as ScaleTransform;
                 if (scaleTransform != null)
                 {
-                    scaleTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleUpAnimation);
-                    scaleTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleDownAnimation);
+                    scaleTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleXAnimation);
+                    scaleTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleYAnimation);
                     Console.WriteLine("Applied scale animations");
                 }
 
@@ -1305,15 +1305,15 @@ namespace HIFT
                     Dispatcher.Invoke(() =>
                     {
                         // 恢复比例
-                        var resetScaleUp = new DoubleAnimation();
-                        resetScaleUp.From = 1.3;
-                        resetScaleUp.To = 1.0;
-                        resetScaleUp.Duration = TimeSpan.FromSeconds(0.3);
+                        var resetScaleX = new DoubleAnimation();
+                        resetScaleX.From = 1.3;
+                        resetScaleX.To = 1.0;
+                        resetScaleX.Duration = TimeSpan.FromSeconds(0.3);
 
-                        var resetScaleDown = new DoubleAnimation();
-                        resetScaleDown.From = 1.3;
-                        resetScaleDown.To = 1.0;
-                        resetScaleDown.Duration = TimeSpan.FromSeconds(0.3);
+                        var resetScaleY = new DoubleAnimation();
+                        resetScaleY.From = 1.3;
+                        resetScaleY.To = 1.0;
+                        resetScaleY.Duration = TimeSpan.FromSeconds(0.3);
 
                         // 恢复透明度
                         var resetOpacity = new DoubleAnimation();
@@ -1323,8 +1323,8 @@ namespace HIFT
 
                         if (scaleTransform != null)
                         {
-                            scaleTransform.BeginAnimation(ScaleTransform.ScaleXProperty, resetScaleUp);
-                            scaleTransform.BeginAnimation(ScaleTransform.ScaleYProperty, resetScaleDown);
+                            scaleTransform.BeginAnimation(ScaleTransform.ScaleXProperty, resetScaleX);
+                            scaleTransform.BeginAnimation(ScaleTransform.ScaleYProperty, resetScaleY);
                         }
 
                         appIcon.BeginAnimation(OpacityProperty, resetOpacity);
@@ -1389,7 +1389,7 @@ namespace HIFT
                 };
 
                 // 像素风格的缩放动画（带弹性效果）
-                var scaleUpAnimation = new DoubleAnimation
+                var scaleXAnimation = new DoubleAnimation
                 {
                     From = 0.8,
                     To = 1.2,
@@ -1397,7 +1397,7 @@ namespace HIFT
                     FillBehavior = FillBehavior.Stop
                 };
 
-                var scaleDownAnimation = new DoubleAnimation
+                var scaleYAnimation = new DoubleAnimation
                 {
                     From = 0.8,
                     To = 1.2,
@@ -1424,8 +1424,8 @@ namespace HIFT
                     var scaleTransform = transformGroup2.Children[1] as ScaleTransform;
                     if (scaleTransform != null)
                     {
-                        scaleTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleUpAnimation);
-                        scaleTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleDownAnimation);
+                        scaleTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleXAnimation);
+                        scaleTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleYAnimation);
                         Console.WriteLine("Applied scaleAnimations");
                     }
                 }
