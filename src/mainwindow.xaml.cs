@@ -994,7 +994,7 @@ namespace HIFT
             Console.WriteLine($"Window width: {this.Width}, height: {this.Height}");
             
             // 显式设置AppBarGrid的位置，确保它跟随窗口
-            AppBarGrid.Margin = new Thickness((this.Width - 300) / 2, (this.Height - 80) / 2, 0, 0);
+            AppBarGrid.Margin = new Thickness((this.Width - AppBarGrid.Width) / 2, (this.Height - AppBarGrid.Height) / 2, 0, 0);
             Console.WriteLine($"AppBarGrid margin set to: {AppBarGrid.Margin}");
             
             // 直接显示AppBarGrid
