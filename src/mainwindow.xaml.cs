@@ -1355,16 +1355,16 @@ namespace HIFT
                 Console.WriteLine("AppSwitchEffect z-index set to 9999");
                 
                 // 计算窗口的中心位置
-                double screenWidth = ActualWidth;
-                double screenHeight = ActualHeight;
+                double windowWidth = ActualWidth;
+                double windowHeight = ActualHeight;
                 
                 // 获取动画容器的实际大小
                 double effectWidth = AppSwitchEffect.Width;
                 double effectHeight = AppSwitchEffect.Height;
                 
                 // 计算动画容器的绝对屏幕中心位置
-                double centerX = (screenWidth - effectWidth) / 2;
-                double centerY = (screenHeight - effectHeight) / 2;
+                double centerX = (windowWidth - effectWidth) / 2;
+                double centerY = (windowHeight - effectHeight) / 2;
                 
                 // 创建变换组
                 var transformGroup = new TransformGroup();
